@@ -1,0 +1,6 @@
+namespace api.Models;
+
+public class Data
+{
+   public int id { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace api.Models;
+
+public class HashFiles
+{
+   public int Id{ get; set; }
+}
