@@ -1,3 +1,4 @@
+using api.Services;
 using Microsoft.AspNetCore.Connections.Features;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -1,4 +1,5 @@
 using api;
+using api.Extensions;
 using api.Models;
 using Amazon;
 using Amazon.SimpleEmail;
@@ -1100,7 +1101,7 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                                         // The AES output is reordered with a fixed seed. Decrypt
                                         // undoes it with DeShuffle and the same seed before
                                         // decrypting.
-                                        byte[] shuffledBytes = CryptographyHelper.Shuffle(encrytedBytes, 1234567890);
+                                        byte[] shuffledBytes = ShuffleFileContent.Shuffle(encrytedBytes, 1234567890);
                                         // A new GUID in the name keeps output files from
                                         // colliding. The "predator" prefix is what the check above
                                         // uses to tell which files are already converted.
@@ -1156,7 +1157,7 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
 
                     // The shuffle seed here must equal the one Encrypt passes to Shuffle, or the
                     // reordered bytes will not line up and the AES decryption below will fail.
-                    byte[] decryptedData = CryptographyHelper.DeShuffle(encryptedData, 1234567890);
+                    byte[] decryptedData = ShuffleFileContent.DeShuffle(encryptedData, 1234567890);
 
                     using (var cryptoProvider = Aes.Create())
                     {
@@ -1696,7 +1697,7 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
             try
             {
                 ScanDetails scanDetails = new ScanDetails();
-                List<Report> reports = new List<Report>();
+                List<Result> reports = new List<Result>();
 
                 if (File.Exists(Path.Combine(_filePathData, "scandetails.json")))
                 {
@@ -1705,7 +1706,7 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
 
                 if (File.Exists(Path.Combine(_filePathData, "result.json")))
                 {
-                    reports = JsonConvert.DeserializeObject<List<Report>>(File.ReadAllText(Path.Combine(_filePathData, "result.json"))) ?? new List<Report>();
+                    reports = JsonConvert.DeserializeObject<List<Result>>(File.ReadAllText(Path.Combine(_filePathData, "result.json"))) ?? new List<Result>();
                 }
 
                 if (scanDetails != null)
