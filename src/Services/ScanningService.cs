@@ -88,7 +88,11 @@ namespace api.Services
         private readonly List<Task> _tasks = new();
         private readonly List<string> _errorLogs = new();
         private readonly List<string> _scannedFiles = new();
-        private CancellationTokenSource? _currentScanCancellation;
+        /// <summary>
+        /// Static like _externalfilePath, so the cancel request's instance reaches the running
+        /// scan's token source.
+        /// </summary>
+        private static CancellationTokenSource? _currentScanCancellation;
 
         /// <summary>
         /// Each new scan cancels and disposes the token source of the previous one, so only the
@@ -683,9 +687,9 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                 directories.Add(fileFolderName);
             }
 
-            // Cancellation is checked only at a few points before the walk starts. Once the
-            // recursive search begins, the token is not consulted again, so the scan runs to the
-            // end.
+            // Cancellation is checked before the walk starts, by the walk at each folder, and once
+            // more after it, so a cancelled scan returns an empty list and leaves result.json as
+            // it was.
             if (cancellationToken.IsCancellationRequested)
                 return new List<string>();
 
@@ -703,8 +707,8 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                 LogError("ScanFilesSpecificDrive", new Exception($"Loaded {_checksumList.Count} hashes. Using custom hashes: {_usingCustomHashes}"));
 
                 // An empty hash set would make every scan report no matches, so the scan stops
-                // here. The throw is caught below, however, and scanstatus.json is then
-                // overwritten twice, ending as "Scan Successful..!".
+                // here. The throw reaches the controller, which answers 400 with its message, and
+                // scanstatus.json keeps the message written here.
                 if (_checksumList.Count == 0)
                 {
                     File.WriteAllText(Path.Combine(_filePathData, "scanstatus.json"), "No hashes loaded. Please verify hash file or default hash database.");
@@ -719,7 +723,7 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                     if (fileFolderName.Contains(":\\"))
                     {
                         DirectoryInfo directoryInfo = new DirectoryInfo(fileFolderName);
-                        await SearchDirectoryBySignature(directoryInfo, guid);
+                        await SearchDirectoryBySignature(directoryInfo, guid, cancellationToken);
                     }
                     else
                     {
@@ -728,7 +732,7 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                         _objListResult.Clear();
                         if (cancellationToken.IsCancellationRequested)
                             return new List<string>();
-                        await SearchDirectoryBySignature(dirInfo, guid);
+                        await SearchDirectoryBySignature(dirInfo, guid, cancellationToken);
                     }
                 }
                 else
@@ -760,16 +764,16 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                                     foreach (var directory in filesList)
                                     {
                                         var directoryInfo = new DirectoryInfo(directory);
-                                        await SearchDirectoryBySignature(directoryInfo, guid);
+                                        await SearchDirectoryBySignature(directoryInfo, guid, cancellationToken);
                                     }
                                 }
                                 if (scanType == "quickScan")
                                 {
-                                    await SearchDirectoryByExtension(dirInfo, guid);
+                                    await SearchDirectoryByExtension(dirInfo, guid, cancellationToken);
                                 }
                                 else
                                 {
-                                    await SearchDirectoryBySignature(dirInfo, guid);
+                                    await SearchDirectoryBySignature(dirInfo, guid, cancellationToken);
                                 }
                             }
                             catch (Exception ex)
@@ -788,10 +792,17 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                     }
                 }
             }
+            catch (InvalidOperationException)
+            {
+                throw;
+            }
             catch (Exception)
             {
                 File.WriteAllText(Path.Combine(_filePathData, "scanstatus.json"), "Download of configurational data is failed. Please verify your internet connectivity...");
             }
+
+            if (cancellationToken.IsCancellationRequested)
+                return new List<string>();
 
             // result.json always reflects _objListResult, even when loading failed. In that case
             // it may still hold the previous scan's matches, because the list is cleared only
@@ -808,8 +819,10 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
             return _infectedFiles;
         }
 
-        private async Task SearchDirectoryBySignature(DirectoryInfo dirInfo, string guid)
+        private async Task SearchDirectoryBySignature(DirectoryInfo dirInfo, string guid, CancellationToken cancellationToken)
         {
+            if (cancellationToken.IsCancellationRequested)
+                return;
             try
             {
                 // GetFiles here only decides whether this folder has anything to hash. The
@@ -825,7 +838,7 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                 DirectoryInfo[] subDirInfo = dirInfo.GetDirectories();
                 foreach (var directory in subDirInfo)
                 {
-                    await SearchDirectoryBySignature(directory, guid);
+                    await SearchDirectoryBySignature(directory, guid, cancellationToken);
                 }
             }
             catch (Exception ex)
@@ -835,8 +848,10 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
             }
         }
 
-        private async Task SearchDirectoryByExtension(DirectoryInfo dirInfo, string guid)
+        private async Task SearchDirectoryByExtension(DirectoryInfo dirInfo, string guid, CancellationToken cancellationToken)
         {
+            if (cancellationToken.IsCancellationRequested)
+                return;
             try
             {
                 FileInfo[] fileInfo = dirInfo.GetFiles("*.*");
@@ -849,7 +864,7 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                 DirectoryInfo[] subDirInfo = dirInfo.GetDirectories();
                 foreach (var directory in subDirInfo)
                 {
-                    await SearchDirectoryByExtension(directory, guid);
+                    await SearchDirectoryByExtension(directory, guid, cancellationToken);
                 }
             }
             catch (Exception ex)
@@ -1963,6 +1978,7 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
 
         private void LogError(string method, Exception ex)
         {
+            Console.WriteLine($"{DateTime.Now}: {method}: {ex.Message}");
         }
     }
 }
