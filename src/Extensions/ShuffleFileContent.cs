@@ -4,7 +4,7 @@ namespace api.Extensions;
 public static class ShuffleFileContent {
 
     public static int[] GetShuffleFactor(int size, int key) {
-        var degenerateResult = new int[size - 1];
+        var degenerateResult = new int[Math.Max(size - 1, 0)];
         var generator = new Random(key);
         // Start at n-1, runs N-1 times.
         for (int swapIndexPart = size - 1; swapIndexPart > 0; swapIndexPart--) {

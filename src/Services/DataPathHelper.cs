@@ -10,8 +10,8 @@ namespace api.Services
     public static class DataPathHelper
     {
         /// <summary>
-        /// This holds the first resolved path for the life of the process. Only ResetCache clears
-        /// it.
+        /// This holds the first resolved path for the life of the process. Only ResetCache, or a
+        /// failure to create the folder, clears it.
         /// </summary>
         private static string? _cachedDataPath;
 
@@ -147,12 +147,16 @@ namespace api.Services
                         catch
                         {
                             // Both failed - this is a critical error
-                            throw new Exception($"CRITICAL: Failed to create data directory at {_cachedDataPath}. Fallback also failed at {dataPath}. Original error: {ex.Message}", ex);
+                            var failedPath = _cachedDataPath;
+                            _cachedDataPath = null;
+                            throw new Exception($"CRITICAL: Failed to create data directory at {failedPath}. Fallback also failed at {dataPath}. Original error: {ex.Message}", ex);
                         }
                     }
                     else
                     {
-                        throw new Exception($"Failed to create data directory at {_cachedDataPath}", ex);
+                        var failedPath = _cachedDataPath;
+                        _cachedDataPath = null;
+                        throw new Exception($"Failed to create data directory at {failedPath}", ex);
                     }
                 }
             }

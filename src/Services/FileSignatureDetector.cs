@@ -457,8 +457,8 @@ namespace api.Services
                         return "Unknown";
 
                     // The first match wins, so this order decides the label. Strict signatures
-                    // come before the looser PPM and TGA checks, and AVIF comes before IsMP4,
-                    // which accepts any ftyp brand.
+                    // come before the looser PPM and TGA checks, and AVIF, MOV and 3GP come before
+                    // IsMP4, which accepts any ftyp brand.
                     if (IsPNG(buffer, bytesRead)) return "PNG Image";
                     if (IsJPEG(buffer, bytesRead)) return "JPEG Image";
                     if (IsGIF(buffer, bytesRead)) return "GIF Image";
@@ -472,12 +472,12 @@ namespace api.Services
                     if (IsPCX(buffer, bytesRead)) return "PCX Image";
                     if (IsPPM(buffer, bytesRead)) return "PPM Image";
                     if (IsTGA(buffer, bytesRead)) return "TGA Image";
-                    if (IsMP4(buffer, bytesRead)) return "MP4 Video";
                     if (IsAVI(buffer, bytesRead)) return "AVI Video";
                     if (IsMOV(buffer, bytesRead)) return "MOV Video";
                     if (IsFLV(buffer, bytesRead)) return "FLV Video";
                     if (IsWMV(buffer, bytesRead)) return "WMV Video";
                     if (Is3GP(buffer, bytesRead)) return "3GP Video";
+                    if (IsMP4(buffer, bytesRead)) return "MP4 Video";
 
                     return "Unknown";
                 }

@@ -336,9 +336,7 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
             catch (Exception ex)
             {
                 LogError("DeleteHashes", ex);
-                // This returns true even on failure, so callers cannot tell whether the cleanup
-                // finished.
-                return true;
+                return false;
             }
         }
 
@@ -379,8 +377,12 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                 string localAppDataCache = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "Programs", "Cache");
+                // Other programs use folders named Cache too, so both Cache folders are taken as
+                // this program's only when they come from the legacy install, which is told by its
+                // uninstaller as in LaunchNSISUninstaller.
+                bool isLegacyInstall = File.Exists(Path.Combine(localAppDataCache, "Uninstall Cache.exe"));
                 
-                if (Directory.Exists(localAppDataCache))
+                if (isLegacyInstall && Directory.Exists(localAppDataCache))
                 {
                     try
                     {
@@ -437,7 +439,7 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                     Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                     "Cache");
                 
-                if (Directory.Exists(appDataCache))
+                if (isLegacyInstall && Directory.Exists(appDataCache))
                 {
                     try
                     {
@@ -625,7 +627,7 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
             RegistryKey rkCurrentUser = Registry.CurrentUser;
             StringBuilder fileName = new StringBuilder();
 
-            RegistryKey? rk = rkCurrentUser.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Compatibility Assistant\Store");
+            using RegistryKey? rk = rkCurrentUser.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Compatibility Assistant\Store");
             if (rk != null)
             {
                 foreach (string keyName in rk.GetValueNames())
@@ -716,8 +718,8 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                 }
 
                 // In a custom scan, fileFolderName is searched directly and the directories list
-                // is ignored. If the path contains ":\" the earlier results are not cleared, so
-                // matches from a previous scan stay in the report.
+                // is ignored. The service is scoped, so each request's result lists start empty
+                // whether or not the path contains ":\".
                 if (scanType == "customScan")
                 {
                     if (fileFolderName.Contains(":\\"))
@@ -799,14 +801,14 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
             catch (Exception)
             {
                 File.WriteAllText(Path.Combine(_filePathData, "scanstatus.json"), "Download of configurational data is failed. Please verify your internet connectivity...");
+                throw;
             }
 
             if (cancellationToken.IsCancellationRequested)
                 return new List<string>();
 
-            // result.json always reflects _objListResult, even when loading failed. In that case
-            // it may still hold the previous scan's matches, because the list is cleared only
-            // after the hashes load.
+            // A scan that failed has rethrown above, so result.json and the success status are
+            // written only for a scan that ran, and the last report stays otherwise.
             string jsonResult = JsonConvert.SerializeObject(_objListResult);
             if (File.Exists(Path.Combine(_filePathData, "result.json")))
             {
@@ -1515,9 +1517,11 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                             hashes.Add(normalizedLine);
                             validHashCount++;
                         }
-                        else if (cleanedHash.Length > 32)
+                        else if (cleanedHash.Length > 32 && !Regex.IsMatch(line.Trim(), @"^[0-9a-fA-F]+$"))
                         {
-                            // Trim to first 32 characters
+                            // A hash followed by other text is cut to its first 32 characters. A
+                            // longer value of hex digits alone is a SHA-1 or SHA-256 hash, which
+                            // no MD5 checksum matches, so it is not loaded.
                             hashes.Add(cleanedHash.Substring(0, 32));
                             validHashCount++;
                         }
@@ -1549,13 +1553,15 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
         private List<string> LoadFromCsvFile(string filePath)
         {
             var hashes = new List<string>();
-            // Each line is read as a whole, with no CSV parsing. A row such as "name,hash" is
-            // reduced to its hex characters, so letters a–f in the name merge into the hash.
+            // Each line is read with no CSV parsing. A row with a field of 32 hex digits, such as
+            // "name,hash", is reduced to that field, so letters a–f in the name stay out of the
+            // hash. Other rows are reduced to their hex characters as a whole.
             using (var reader = new StreamReader(filePath))
             {
                 string? line;
                 while ((line = reader.ReadLine()) != null)
                 {
+                    line = line.Split(',').Select(f => f.Trim().Trim('"')).FirstOrDefault(f => Regex.IsMatch(f, @"^[0-9a-fA-F]{32}$")) ?? line;
                     if (!string.IsNullOrWhiteSpace(line))
                     {
                         // Aggressively normalize: remove ALL whitespace
@@ -1573,9 +1579,11 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                         {
                             hashes.Add(normalizedLine);
                         }
-                        else if (cleanedHash.Length > 32)
+                        else if (cleanedHash.Length > 32 && !Regex.IsMatch(line.Trim(), @"^[0-9a-fA-F]+$"))
                         {
-                            // Trim to first 32 characters
+                            // A hash followed by other text is cut to its first 32 characters. A
+                            // longer value of hex digits alone is a SHA-1 or SHA-256 hash, which
+                            // no MD5 checksum matches, so it is not loaded.
                             hashes.Add(cleanedHash.Substring(0, 32));
                         }
                         else if (hashes.Count < 5)
@@ -1645,9 +1653,12 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                                         {
                                             hashes.Add(normalizedHash);
                                         }
-                                        else if (cleanedHash.Length > 32)
+                                        else if (cleanedHash.Length > 32 && !Regex.IsMatch(hashString.Trim(), @"^[0-9a-fA-F]+$"))
                                         {
-                                            // Trim to first 32 characters
+                                            // A hash followed by other text is cut to its first 32
+                                            // characters. A longer value of hex digits alone is a
+                                            // SHA-1 or SHA-256 hash, which no MD5 checksum matches,
+                                            // so it is not loaded.
                                             hashes.Add(cleanedHash.Substring(0, 32));
                                         }
                                         else if (hashes.Count < 5)

@@ -40,6 +40,19 @@ public class HashSourceTests(ApiFixture api)
 
             Assert.Equal(new[] { hit }, await ScanFound(folder));
         }
+
+        // SHA-256 values can never match an MD5 checksum, so none of them count as loaded.
+        string sha256List = Path.Combine(api.Home, Guid.NewGuid().ToString("N") + ".sqlite");
+        using (var connection = new SqliteConnection("Data Source=" + sha256List + ";Pooling=False"))
+        {
+            connection.Open();
+            using var create = connection.CreateCommand();
+            create.CommandText = "CREATE TABLE files (sha256 TEXT); INSERT INTO files VALUES ($hash);";
+            create.Parameters.AddWithValue("$hash", Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(hit))));
+            create.ExecuteNonQuery();
+        }
+        await api.ChooseHashFile(sha256List);
+        Assert.Equal(HttpStatusCode.BadRequest, (await api.CustomScan(folder)).StatusCode);
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http.Connections;
@@ -89,11 +90,13 @@ public class JobTests(ApiFixture api)
     {
         var (folder, hit, md5) = api.MediaFolder();
         File.Copy(hit, Path.Combine(folder, "hidden.dat"));
-        await api.ChooseHashFile(".csv", $"md5,name\n{md5},hit.png\n");
+        string miss = Path.Combine(folder, "miss.png");
+        string missMd5 = Convert.ToHexString(MD5.HashData(File.ReadAllBytes(miss)));
+        await api.ChooseHashFile(".csv", $"md5,name\n{md5},hit.png\nfaded.png,{missMd5}\n");
 
         var found = await Get<string[]>("quickscan/" + Guid.NewGuid());
 
-        Assert.Equal(new[] { hit }, found);
+        Assert.Equal(new[] { hit, miss }, found!.Order());
     }
 
     [Fact]
@@ -158,6 +161,9 @@ public class JobTests(ApiFixture api)
         await ScanWithMatch();
 
         Assert.Equal("Scan Successful..!", await _client.GetStringAsync("api/Scan/getscanstatus"));
+
+        Assert.Equal(HttpStatusCode.InternalServerError, (await api.CustomScan("")).StatusCode);
+        Assert.StartsWith("Download of configurational data is failed", await _client.GetStringAsync("api/Scan/getscanstatus"));
     }
 
     [Fact]
@@ -221,9 +227,19 @@ public class JobTests(ApiFixture api)
     [Fact]
     public async Task DeleteCapFiles_RemovesTheInstallFolders()
     {
+        string legacy = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Cache");
+        string[] caches = [legacy, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Cache")];
+        foreach (var folder in caches)
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(folder).FullName, "a.txt"), "x");
+        await _client.GetAsync("api/Scan/deletecapfiles");
+        Directory.CreateDirectory(api.DataPath);
+        // Without the legacy uninstaller, the Cache folders belong to other programs.
+        Assert.All(caches, folder => Assert.True(File.Exists(Path.Combine(folder, "a.txt")), folder));
+
+        File.WriteAllText(Path.Combine(legacy, "Uninstall Cache.exe"), "x");
         string[] folders =
         [
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Cache"),
+            .. caches,
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CAP"),
             api.DataPath
         ];
