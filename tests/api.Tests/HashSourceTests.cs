@@ -21,37 +21,34 @@ public class HashSourceTests(ApiFixture api)
         return (await response.Content.ReadFromJsonAsync<string[]>())!;
     }
 
+    /// <summary>Writes a one-row SQLite list of <paramref name="hash"/> and chooses it.</summary>
+    private async Task ChooseSqliteList(string table, string column, string hash)
+    {
+        string database = Path.Combine(api.Home, Guid.NewGuid().ToString("N") + ".sqlite");
+        using (var connection = new SqliteConnection("Data Source=" + database + ";Pooling=False"))
+        {
+            connection.Open();
+            using var create = connection.CreateCommand();
+            create.CommandText = $"CREATE TABLE {table} ({column} TEXT); INSERT INTO {table} VALUES ($hash);";
+            create.Parameters.AddWithValue("$hash", hash);
+            create.ExecuteNonQuery();
+        }
+        await api.ChooseHashFile(database);
+    }
+
     [Fact]
     public async Task SqliteList_ReadsTheHashesTable_OrFallsBackToALaterQuery()
     {
         var (folder, hit, md5) = api.MediaFolder();
         foreach (var (table, column) in new[] { ("hashes", "hash"), ("checksums", "checksum") })
         {
-            string database = Path.Combine(api.Home, Guid.NewGuid().ToString("N") + ".sqlite");
-            using (var connection = new SqliteConnection("Data Source=" + database + ";Pooling=False"))
-            {
-                connection.Open();
-                using var create = connection.CreateCommand();
-                create.CommandText = $"CREATE TABLE {table} ({column} TEXT); INSERT INTO {table} VALUES ($hash);";
-                create.Parameters.AddWithValue("$hash", md5);
-                create.ExecuteNonQuery();
-            }
-            await api.ChooseHashFile(database);
+            await ChooseSqliteList(table, column, md5);
 
             Assert.Equal(new[] { hit }, await ScanFound(folder));
         }
 
         // SHA-256 values can never match an MD5 checksum, so none of them count as loaded.
-        string sha256List = Path.Combine(api.Home, Guid.NewGuid().ToString("N") + ".sqlite");
-        using (var connection = new SqliteConnection("Data Source=" + sha256List + ";Pooling=False"))
-        {
-            connection.Open();
-            using var create = connection.CreateCommand();
-            create.CommandText = "CREATE TABLE files (sha256 TEXT); INSERT INTO files VALUES ($hash);";
-            create.Parameters.AddWithValue("$hash", Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(hit))));
-            create.ExecuteNonQuery();
-        }
-        await api.ChooseHashFile(sha256List);
+        await ChooseSqliteList("files", "sha256", Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(hit))));
         Assert.Equal(HttpStatusCode.BadRequest, (await api.CustomScan(folder)).StatusCode);
     }
 
