@@ -22,15 +22,15 @@ public class ScanController : ControllerBase
     [HttpGet("checkHashFiles")]
     public IActionResult CheckHashFiles()
     {
-        var isternal = _scanningService.CheckHashFiles();
-        return Ok(isternal);
+        var hasHashFiles = _scanningService.CheckHashFiles();
+        return Ok(hasHashFiles);
     }
 
     [HttpGet("checkuserdisclaimer")]
     public IActionResult CheckUserDisclaimer()
     {
-        var isternal = _scanningService.CheckUserDisclaimer();
-        return Ok(isternal);
+        var isAccepted = _scanningService.CheckUserDisclaimer();
+        return Ok(isAccepted);
     }
 
     [HttpPost("customscan/{guid}")]
@@ -56,22 +56,22 @@ public class ScanController : ControllerBase
     [HttpPost("savefilepath")]
     public IActionResult SaveExternalFilePath([FromBody] FileRequest fileRequest)
     {
-        var isExternal = _scanningService.SaveFilePath(fileRequest.Value);
-        return Ok(isExternal);
+        var isSaved = _scanningService.SaveFilePath(fileRequest.Value);
+        return Ok(isSaved);
     }
 
     [HttpGet("getexternalfiledetail")]
     public IActionResult GetExternalFileDetail()
     {
-        var isExternalFile = _scanningService.GetFiledetail();
-        return Ok(isExternalFile);
+        var filePath = _scanningService.GetFileDetail();
+        return Ok(filePath);
     }
 
     [HttpGet("deletehashfiles")]
     public IActionResult DeleteHashFiles()
     {
-        var isExternal = _scanningService.DeleteHashFiles();
-        return Ok(isExternal);
+        var isDeleted = _scanningService.DeleteHashFiles();
+        return Ok(isDeleted);
     }
 
     [HttpGet("deletecapfiles")]
@@ -84,8 +84,8 @@ public class ScanController : ControllerBase
     [HttpGet("deleteinstallerfile")]
     public IActionResult DeleteInstallerFile()
     {
-        var isExternal = _scanningService.DeleteInstallationFile();
-        return Ok(isExternal);
+        var isDeleted = _scanningService.DeleteInstallationFile();
+        return Ok(isDeleted);
     }
 
 
@@ -116,10 +116,10 @@ public class ScanController : ControllerBase
         {
             var path = DataPathHelper.GetDataPath();
 
-            var result = Path.Combine(path, "result.json");
-            if (System.IO.File.Exists(result))
+            var resultPath = Path.Combine(path, "result.json");
+            if (System.IO.File.Exists(resultPath))
             {
-                var data = System.IO.File.ReadAllText(result);
+                var data = System.IO.File.ReadAllText(resultPath);
                 var report =  JsonConvert.DeserializeObject<List<Models.Result>>(data);
                 return Ok(report);
             }
@@ -151,12 +151,12 @@ public class ScanController : ControllerBase
         {
             var path = DataPathHelper.GetDataPath();
 
-            var details = Path.Combine(path, "scandetails.json");
-            if (System.IO.File.Exists(details))
+            var detailsPath = Path.Combine(path, "scandetails.json");
+            if (System.IO.File.Exists(detailsPath))
             {
-                var data = System.IO.File.ReadAllText(details);
-                var report =  JsonConvert.DeserializeObject<Models.ScanDetails>(data);
-                return Ok(report);
+                var data = System.IO.File.ReadAllText(detailsPath);
+                var scanDetails =  JsonConvert.DeserializeObject<Models.ScanDetails>(data);
+                return Ok(scanDetails);
             }
             
             return Ok(new api.Models.ScanDetails());
@@ -232,10 +232,10 @@ public class ScanController : ControllerBase
         {
             var path = DataPathHelper.GetDataPath();
 
-            var result = Path.Combine(path, "scanstatus.json");
-            if (System.IO.File.Exists(result))
+            var statusPath = Path.Combine(path, "scanstatus.json");
+            if (System.IO.File.Exists(statusPath))
             {
-                var data = System.IO.File.ReadAllText(result);
+                var data = System.IO.File.ReadAllText(statusPath);
                 return Ok(data);
             }
 

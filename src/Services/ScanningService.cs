@@ -1030,10 +1030,9 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
             return isSaved;
         }
 
-        public string GetFiledetail()
+        public string GetFileDetail()
         {
-            string fileContents = _externalfilePath != string.Empty ? _externalfilePath : string.Empty;
-            return fileContents;
+            return _externalfilePath;
         }
 
         public bool CheckUserDisclaimer()
