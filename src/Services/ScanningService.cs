@@ -43,7 +43,7 @@ namespace api.Services
         /// This field is static, so the chosen hash file is shared by every ScanningService
         /// instance in the process.
         /// </summary>
-        private static string _externalfilePath = string.Empty;
+        private static string _externalFilePath = string.Empty;
         private static readonly int AESKeySize = 256;
         /// <summary>
         /// This is static and set only by Encrypt. Decrypt needs it, so encrypted files can be read
@@ -89,7 +89,7 @@ namespace api.Services
         private readonly List<string> _errorLogs = new();
         private readonly List<string> _scannedFiles = new();
         /// <summary>
-        /// Static like _externalfilePath, so the cancel request's instance reaches the running
+        /// Static like _externalFilePath, so the cancel request's instance reaches the running
         /// scan's token source.
         /// </summary>
         private static CancellationTokenSource? _currentScanCancellation;
@@ -152,11 +152,11 @@ namespace api.Services
     {
         _watcher = new GeoCoordinateWatcher(GeoPositionAccuracy.Default);
 
-        _watcher.StatusChanged += _gcw_StatusChanged;
-        _watcher.PositionChanged += _gcw_PositionChanged;
+        _watcher.StatusChanged += Watcher_StatusChanged;
+        _watcher.PositionChanged += Watcher_PositionChanged;
 
         // 50 metres of movement are needed before PositionChanged fires again. The coordinates are
-        // actually read in _gcw_StatusChanged.
+        // actually read in Watcher_StatusChanged.
         _watcher.MovementThreshold = 50;
         await _watcher.StartAsync();
     }
@@ -169,7 +169,7 @@ namespace api.Services
     }
 }
 
-public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs e)
+public void Watcher_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs e)
 {
     try
     {
@@ -188,7 +188,7 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
     }
     catch (Exception ex)
     {
-        LogError("_gcw_StatusChanged", ex);
+        LogError("Watcher_StatusChanged", ex);
 
         _lat = 0;
         _lon = 0;
@@ -196,7 +196,7 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
 }
 
 
-        private static void _gcw_PositionChanged(object? sender, GeoPositionChangedEventArgs<GeoCoordinate> e)
+        private static void Watcher_PositionChanged(object? sender, GeoPositionChangedEventArgs<GeoCoordinate> e)
         {
             var location = e.Position.Location;
         }
@@ -488,15 +488,15 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
 
                 // Check paths in priority order
                 // 1. NSIS CAP folder
-                string notSureFolder = Path.Combine(localPrograms, "CAP");
+                string nsisFolder = Path.Combine(localPrograms, "CAP");
                 string legacyFolder = Path.Combine(localPrograms, "Cache");
                 string oldNsisFolder = Path.Combine(localPrograms, "Catch A Predator");
 
-                string uninstallerPath = Path.Combine(notSureFolder, "Uninstall CAP.exe");
+                string uninstallerPath = Path.Combine(nsisFolder, "Uninstall CAP.exe");
                 string legacyUninstaller = Path.Combine(legacyFolder, "Uninstall Cache.exe");
                 string oldUninstaller = Path.Combine(oldNsisFolder, "Uninstall Catch A Predator.exe");
 
-                 string selectedFolder = notSureFolder;
+                 string selectedFolder = nsisFolder;
 
                 // Check NSIS first (priority)
                 if (!File.Exists(uninstallerPath) && File.Exists(legacyUninstaller))
@@ -619,13 +619,12 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
         {
             // The encrypted-hash conversion runs before the registry cleanup on every platform.
             // Its result is not used.
-            bool getResult = Encrypt();
+            Encrypt();
 
             if (!OperatingSystem.IsWindows())
                 return true;
 
             RegistryKey rkCurrentUser = Registry.CurrentUser;
-            StringBuilder fileName = new StringBuilder();
 
             using RegistryKey? rk = rkCurrentUser.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Compatibility Assistant\Store");
             if (rk != null)
@@ -642,7 +641,6 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                             {
                                 if (File.Exists(keyName))
                                 {
-                                    fileName.Append(keyName);
                                     File.Delete(keyName);
                                 }
                             }
@@ -756,14 +754,14 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                                 // The current user's subfolders are scanned first, and then the
                                 // whole C:\Users tree is scanned again below, so those files are
                                 // hashed twice.
-                                if (directoryPath.ToString() == usersPath && scanType == "fullScan")
+                                if (directoryPath == usersPath && scanType == "fullScan")
                                 {
-                                    var filesList = new List<string>();
+                                    var userDirectoryList = new List<string>();
                                     string currentUser = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
                                     var userDirectories = GetDirectories(currentUser);
                                     if (userDirectories != null)
-                                        filesList.AddRange(userDirectories);
-                                    foreach (var directory in filesList)
+                                        userDirectoryList.AddRange(userDirectories);
+                                    foreach (var directory in userDirectoryList)
                                     {
                                         var directoryInfo = new DirectoryInfo(directory);
                                         await SearchDirectoryBySignature(directoryInfo, guid, cancellationToken);
@@ -1019,20 +1017,20 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                 
                 if (allowedExtensions.Contains(fileExtension))
                 {
-                    _externalfilePath = filePath;
+                    _externalFilePath = filePath;
                     isSaved = true;
                 }
             }
             else if(filePath == null)
             {
-                _externalfilePath = string.Empty;
+                _externalFilePath = string.Empty;
             }
             return isSaved;
         }
 
         public string GetFileDetail()
         {
-            return _externalfilePath;
+            return _externalFilePath;
         }
 
         public bool CheckUserDisclaimer()
@@ -1076,13 +1074,13 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                     // "predator" prefix, so files that are already converted are not encrypted
                     // twice. With no .txt files, FirstOrDefault gives null, the comparison with
                     // false fails, and nothing happens.
-                    if (filePaths.FirstOrDefault()?.ToString().Contains("predator") == false)
+                    if (filePaths.FirstOrDefault()?.Contains("predator") == false)
                     {
                         // One key is generated per call and shared by every file written in this
                         // loop. Files written before a later call cannot be read once the key is
                         // replaced.
                         _aesEncryptionKey = GenerateKey(AESKeySize);
-                        foreach (String child1 in filePaths)
+                        foreach (String filePath in filePaths)
                         {
                             using (var cryptoProvider = Aes.Create())
                             {
@@ -1098,7 +1096,7 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                                 cryptoProvider.Key = Convert.FromBase64String(Encoding.UTF8.GetString(Convert.FromBase64String(_aesEncryptionKey)).Split(',')[1]);
 
                                 // Every iteration encrypts the same helper data, not the contents
-                                // of child1. Each original .txt is replaced by one encrypted copy
+                                // of filePath. Each original .txt is replaced by one encrypted copy
                                 // of that data.
                                 byte[] data = CryptographyHelper.GetDataFile();
 
@@ -1113,11 +1111,11 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                                             byteStream.WriteByte((byte)byteVal);
                                         }
 
-                                        byte[] encrytedBytes = byteStream.ToArray();
+                                        byte[] encryptedBytes = byteStream.ToArray();
                                         // The AES output is reordered with a fixed seed. Decrypt
                                         // undoes it with DeShuffle and the same seed before
                                         // decrypting.
-                                        byte[] shuffledBytes = ShuffleFileContent.Shuffle(encrytedBytes, 1234567890);
+                                        byte[] shuffledBytes = ShuffleFileContent.Shuffle(encryptedBytes, 1234567890);
                                         // A new GUID in the name keeps output files from
                                         // colliding. The "predator" prefix is what the check above
                                         // uses to tell which files are already converted.
@@ -1126,7 +1124,7 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                                 }
                                 // The original is deleted only after its encrypted replacement is
                                 // written. If an earlier step throws, the original stays in place.
-                                File.Delete(child1);
+                                File.Delete(filePath);
                             }
                         }
                     }
@@ -1167,17 +1165,17 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
             {
                 using (FileStream sourceStream = new FileStream(inputFilePath, FileMode.Open))
                 {
-                    int structSize = Convert.ToInt32(sourceStream.Length);
-                    var encryptedData = new byte[structSize];
-                    sourceStream.Read(encryptedData, 0, structSize);
+                    int fileLength = Convert.ToInt32(sourceStream.Length);
+                    var encryptedData = new byte[fileLength];
+                    sourceStream.Read(encryptedData, 0, fileLength);
 
                     // The shuffle seed here must equal the one Encrypt passes to Shuffle, or the
                     // reordered bytes will not line up and the AES decryption below will fail.
-                    byte[] decryptedData = ShuffleFileContent.DeShuffle(encryptedData, 1234567890);
+                    byte[] deShuffledData = ShuffleFileContent.DeShuffle(encryptedData, 1234567890);
 
                     using (var cryptoProvider = Aes.Create())
                     {
-                        cryptoProvider.KeySize = 256;
+                        cryptoProvider.KeySize = AESKeySize;
                         cryptoProvider.BlockSize = 128;
                         cryptoProvider.Mode = CipherMode.CBC;
                         cryptoProvider.Padding = PaddingMode.PKCS7;
@@ -1189,7 +1187,7 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                         cryptoProvider.IV = Convert.FromBase64String(Encoding.UTF8.GetString(Convert.FromBase64String(_aesEncryptionKey)).Split(',')[0]);
                         cryptoProvider.Key = Convert.FromBase64String(Encoding.UTF8.GetString(Convert.FromBase64String(_aesEncryptionKey)).Split(',')[1]);
 
-                        using (MemoryStream memoryStream = new MemoryStream(decryptedData))
+                        using (MemoryStream memoryStream = new MemoryStream(deShuffledData))
                         using (CryptoStream cryptoStream = new CryptoStream(memoryStream, cryptoProvider.CreateDecryptor(), CryptoStreamMode.Read))
                         {
                             MemoryStream byteStream = new MemoryStream();
@@ -1259,27 +1257,27 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                         throw new InvalidOperationException(msg, ex);
                     }
                 }
-                else if (_externalfilePath != string.Empty)
+                else if (_externalFilePath != string.Empty)
                 {
                     // Custom mode - files are hashed with CalculatePlainMD5Checksum
                     _usingCustomHashes = true;
                     // Load from external file (TXT, CSV, or SQLite)
-                    string fileExtension = Path.GetExtension(_externalfilePath).ToLower();
+                    string fileExtension = Path.GetExtension(_externalFilePath).ToLower();
                     
                     // An extension outside these cases adds nothing, so the scan then stops on the
                     // zero-hash check. SaveFilePath only accepts these same five extensions.
                     switch (fileExtension)
                     {
                         case ".txt":
-                            checksumHashDataList.AddRange(LoadFromTextFile(_externalfilePath));
+                            checksumHashDataList.AddRange(LoadFromTextFile(_externalFilePath));
                             break;
                         case ".csv":
-                            checksumHashDataList.AddRange(LoadFromCsvFile(_externalfilePath));
+                            checksumHashDataList.AddRange(LoadFromCsvFile(_externalFilePath));
                             break;
                         case ".db":
                         case ".sqlite":
                         case ".sqlite3":
-                            checksumHashDataList.AddRange(LoadFromSqliteFile(_externalfilePath));
+                            checksumHashDataList.AddRange(LoadFromSqliteFile(_externalFilePath));
                             break;
                     }
                 }
@@ -1289,12 +1287,12 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                     _usingCustomHashes = false;
 
                     String[] filePaths = Directory.GetFiles(rootFolder, "*.txt", SearchOption.AllDirectories);
-                    foreach (String child in filePaths)
+                    foreach (String filePath in filePaths)
                     {
-                        var checksums = Decrypt(child);
+                        var checksums = Decrypt(filePath);
                         if (checksums != null)
                         {
-                            checksumHashDataList.AddRange(checksums.ToList());
+                            checksumHashDataList.AddRange(checksums);
                         }
                     }
                 }
@@ -1387,7 +1385,7 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                     // Decrypt the embedded hash database
                     using (var cryptoProvider = new AesManaged())
                     {
-                        cryptoProvider.KeySize = 256;
+                        cryptoProvider.KeySize = AESKeySize;
                         cryptoProvider.BlockSize = 128;
                         cryptoProvider.Mode = CipherMode.CBC;
                         cryptoProvider.Padding = PaddingMode.PKCS7;
@@ -1466,7 +1464,7 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
                     StringBuilder checksum = new StringBuilder();
                     foreach (byte c in hash)
                     {
-                        checksum.Append(c.ToString("x2").ToLower());
+                        checksum.Append(c.ToString("x2"));
                     }
                     return checksum.ToString();
                 }
@@ -1695,14 +1693,14 @@ public void _gcw_StatusChanged(object? sender, GeoPositionStatusChangedEventArgs
             
             // targetPath is the default encrypted-hash folder only when no custom file has been
             // chosen.
-            string targetPath = _externalfilePath != string.Empty 
-                ? _externalfilePath 
+            string targetPath = _externalFilePath != string.Empty 
+                ? _externalFilePath 
                 : Path.Combine(_filePathData, "resources", "api", "bin", "dist", "win");
             
             // A stored custom path counts as one file only if it still exists. Otherwise the code
             // looks for a directory at that same path, not the default folder, so a deleted custom
             // file gives a count of 0.
-            if (File.Exists(_externalfilePath))
+            if (File.Exists(_externalFilePath))
             {
                 // Custom file mode - always count as 1 file
                 fileCount = 1;
