@@ -4,14 +4,14 @@ namespace api.Extensions;
 public static class ShuffleFileContent {
 
     public static int[] GetShuffleFactor(int size, int key) {
-        var degenerateResult = new int[Math.Max(size - 1, 0)];
+        var swapIndices = new int[Math.Max(size - 1, 0)];
         var generator = new Random(key);
         // Start at n-1, runs N-1 times.
-        for (int swapIndexPart = size - 1; swapIndexPart > 0; swapIndexPart--) {
-            int swapIndex = generator.Next(swapIndexPart + 1);
-            degenerateResult[size - 1 - swapIndexPart] = swapIndex;
+        for (int i = size - 1; i > 0; i--) {
+            int swapIndex = generator.Next(i + 1);
+            swapIndices[size - 1 - i] = swapIndex;
         }
-        return degenerateResult;
+        return swapIndices;
     }
 
     public static byte[] Shuffle(this byte[] toShuffle, int key) {

@@ -241,18 +241,17 @@ namespace api.Services
             else
             {
                 // Check for .portable file relative to API executable location
-                var currentDir2 = AppContext.BaseDirectory;
-                var dir2 = currentDir2;
+                var dir = AppContext.BaseDirectory;
                 for (int i = 0; i < 4; i++)
                 {
-                    var portableFile = Path.Combine(dir2, ".portable");
+                    var portableFile = Path.Combine(dir, ".portable");
                     if (File.Exists(portableFile))
                     {
-                        return dir2;
+                        return dir;
                     }
-                    var parent = Directory.GetParent(dir2);
+                    var parent = Directory.GetParent(dir);
                     if (parent == null) break;
-                    dir2 = parent.FullName;
+                    dir = parent.FullName;
                 }
             }
 
